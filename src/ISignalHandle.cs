@@ -14,7 +14,7 @@ public enum SignalHandlerState
     Stopped = 2
 }
 
-public interface iSignalHandler
+public partial interface iSignalHandler
 {
     /// <summary>
     /// </summary>

@@ -176,6 +176,16 @@ public class SignalHandler : iSignalHandler, IDisposable
         return handler;
     }
 
+    public virtual HttpResponseSignalHandle Create()
+    {
+        return Add(new HttpResponseSignalHandle());
+    }
+
+    public virtual void RemoveHandle(HttpResponseSignalHandle pointer)
+    {
+        Remove(pointer);
+    }
+
     public virtual void Remove(HttpResponseSignalHandle handle)
     {
         if (handle == null)
