@@ -110,6 +110,7 @@ namespace QuaraNo.Cms.Signals
                             Error = ex.Message
                         }, true);
                     }
+                    error?.Invoke(ex);
                 }
             });
 

@@ -76,7 +76,7 @@ public class SignalHandler : iSignalHandler, IDisposable
                 break;
 
             // Works on a copy, so a handle added or removed meanwhile affects only the next pass.
-            foreach (var handler in Handlers.ToList())
+            foreach (var handler in List())
             {
                 if (ShutdownRequested)
                     break;
@@ -99,7 +99,7 @@ public class SignalHandler : iSignalHandler, IDisposable
     {
         // The flag is set before the lock is taken, so the worker and senders see shutdown even
         // while Stop waits for the lock.
-        Interlocked.Exchange(ref _stopRequested, 1);
+        var firstCall = Interlocked.Exchange(ref _stopRequested, 1) == 0;
         
         LockHandler(() =>
         {
@@ -107,8 +107,8 @@ public class SignalHandler : iSignalHandler, IDisposable
             waitForQueue.Set();
 
             // A second call still wakes the worker but returns here, so handles are cancelled only
-            // once.
-            if (this.State != SignalHandlerState.Started)
+            // once. The flag decides, not State, which the woken worker may already have set.
+            if (!firstCall)
                 return;
 
             Logger?.LogInformation("SignalHandler stop requested");

@@ -266,8 +266,10 @@ namespace QuaraNo.Cms.Signals
         {
             if (Handle == null)
                 throw new Exception("Handle removed");
-            Handle.Enqueue(model);
+            // The flag is set before the model is queued, so the sender already sees it once this
+            // message is sent.
             CancelAfterSendQueue = cancelAfterSendQueue;
+            Handle.Enqueue(model);
         }
 
         /// <summary>

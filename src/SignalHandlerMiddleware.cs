@@ -15,6 +15,7 @@ public class SignalHandlerMiddleware
     public SignalHandlerMiddleware(RequestDelegate next, ILogger<SignalHandlerMiddleware> logger, IHostApplicationLifetime applicationLifetime, iSignalHandler signalHandler)
     {
         _next = next;
+        Logger = logger;
         SignalHandler = signalHandler;
 
         applicationLifetime.ApplicationStopping.Register(Stop);
