@@ -74,14 +74,14 @@ namespace QuaraNo.Cms.Signals
         public virtual void WaitOne(int waitTimeout)
         {
             Wait.WaitOne(waitTimeout);
+            Wait.Reset();
         }
         /// <summary>
-        /// Wake up a pointer thread
+        /// Wake up a pointer thread; the event stays set until its next WaitOne returns
         /// </summary>
         public virtual void Release()
         {
             Wait.Set();
-            Wait.Reset();
         }
         /// <summary>
         /// Enqueue a message for the handle

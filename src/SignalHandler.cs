@@ -2,7 +2,7 @@
  * Tracks connection handles in a list and runs a dedicated background thread that calls Release on
  * every handle. The thread wakes when a message is queued, or every five seconds if none arrives.
  * Every access to the list goes through a lock on the list itself. Senders put a model on a
- * handle's own queue and then pulse a shared event to wake the thread. Stop sets an atomic flag,
+ * handle's own queue and set a shared event; the woken thread resets it. Stop sets an atomic flag,
  * wakes the thread and cancels every handle; it runs when the host starts stopping and again from
  * Dispose, and once the flag is set, adding and sending do nothing.
  */
@@ -74,6 +74,7 @@ public class SignalHandler : iSignalHandler, IDisposable
             waitForQueue.WaitOne(5 * 1000);
             if (ShutdownRequested)
                 break;
+            waitForQueue.Reset();
 
             // Works on a copy, so a handle added or removed meanwhile affects only the next pass.
             foreach (var handler in List())
@@ -212,10 +213,9 @@ public class SignalHandler : iSignalHandler, IDisposable
         }
 
         signalHandler.Enqueue(model);
-        // Set followed by Reset pulses the event: a worker blocked in WaitOne is released, and the
-        // event is closed again for its next wait.
+        // The event stays set until the worker wakes and resets it, so a message queued while the
+        // worker is busy still wakes it for another pass.
         waitForQueue.Set();
-        waitForQueue.Reset();
     }
 
     public virtual void SendMessage(iAccountModel account, object model)

@@ -83,10 +83,10 @@ namespace QuaraNo.Cms.Signals
             var added = false;
             try
             {
-                response.WriteAsync($"retry: {retry}\n\n");
+                response.WriteAsync($"retry: {retry}\n\n").Wait();
 
                 if (FlushAfterWrite)
-                    response.Body.Flush();
+                    response.Body.FlushAsync().Wait();
                  
 
                 if (signalHandler.State != SignalHandlerState.Started)

@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
@@ -24,6 +26,32 @@ public class StreamTests
         var handle = host.Handler.List().Single();
         handle.LastSend = DateTime.Now.AddSeconds(-20);
         Assert.Contains($"\"Ping\":{handle.HandleId},", await NextData(stream));
+    }
+
+    [Fact]
+    public async Task FlushAfterWriteStreamsWhereSynchronousIOIsRefused()
+    {
+        using var host = new ExampleHost();
+        using var flushing = host.WithWebHostBuilder(builder => builder.ConfigureServices(services => services.AddTransient<IStartupFilter, FlushingConnect>()));
+        var stream = new StreamReader(await flushing.CreateClient().GetStreamAsync("/flushing"));
+        Assert.Equal("retry: 5000", await stream.ReadLineAsync());
+        Assert.Contains("\"Message\":\"Connected\"", await NextData(stream));
+    }
+
+    /// <summary>
+    /// Serves /flushing, the stream of a client that flushes after each write
+    /// </summary>
+    private class FlushingConnect : IStartupFilter
+    {
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+        {
+            app.Map("/flushing", flushing => flushing.Run(context =>
+            {
+                new SignalHandlerClient { FlushAfterWrite = true }.CreateSignalHandlerAndWaitForMessages(context, context.RequestServices.GetRequiredService<CmsRequestContext>(), context.RequestAborted, new { Message = "Connected" });
+                return Task.CompletedTask;
+            }));
+            next(app);
+        };
     }
 }
 
