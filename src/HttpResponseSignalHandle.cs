@@ -77,7 +77,7 @@ namespace QuaraNo.Cms.Signals
             Wait.Reset();
         }
         /// <summary>
-        /// Wake up a pointer thread; the event stays set until its next WaitOne returns
+        /// Wake up the thread waiting on this handle; the event stays set until its next WaitOne returns
         /// </summary>
         public virtual void Release()
         {

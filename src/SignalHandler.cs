@@ -182,9 +182,9 @@ public class SignalHandler : iSignalHandler, IDisposable
         return Add(new HttpResponseSignalHandle());
     }
 
-    public virtual void RemoveHandle(HttpResponseSignalHandle pointer)
+    public virtual void RemoveHandle(HttpResponseSignalHandle handle)
     {
-        Remove(pointer);
+        Remove(handle);
     }
 
     public virtual void Remove(HttpResponseSignalHandle handle)
@@ -200,19 +200,19 @@ public class SignalHandler : iSignalHandler, IDisposable
         }
     }
 
-    public virtual void AddMessageToQueue(HttpResponseSignalHandle signalHandler, object model)
+    public virtual void AddMessageToQueue(HttpResponseSignalHandle handle, object model)
     {
         if (ShutdownRequested)
             return;
         
         // A cancelled handle is dropped from the list instead of getting more messages.
-        if (signalHandler.Cancelled)
+        if (handle.Cancelled)
         {
-            Remove(signalHandler);
+            Remove(handle);
             return;
         }
 
-        signalHandler.Enqueue(model);
+        handle.Enqueue(model);
         // The event stays set until the worker wakes and resets it, so a message queued while the
         // worker is busy still wakes it for another pass.
         waitForQueue.Set();

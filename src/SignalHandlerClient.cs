@@ -328,7 +328,7 @@ namespace QuaraNo.Cms.Signals
         public virtual bool sendPing { get; set; } = true;
 
         /// <summary>
-        /// Arguement to SSR transmit to set default value on broser if connection to SSR is dropped
+        /// Arguement to SSE transmit to set default value on broser if connection to SSE is dropped
         /// </summary>
         public int RetryTimeout { get; set; } = SseRetry;
     }

@@ -37,9 +37,9 @@ public partial interface iSignalHandler
     void Remove(HttpResponseSignalHandle handle);
     /// <summary>
     /// </summary>
-    /// <param name="signalHandler"></param>
+    /// <param name="handle"></param>
     /// <param name="model"></param>
-    void AddMessageToQueue(HttpResponseSignalHandle signalHandler, object model);
+    void AddMessageToQueue(HttpResponseSignalHandle handle, object model);
 
     /// <summary>
     /// </summary>

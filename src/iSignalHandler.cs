@@ -15,6 +15,6 @@ namespace QuaraNo.Cms.Signals
         /// <summary>
         /// Disconnect a signal handle
         /// </summary>
-        void RemoveHandle(HttpResponseSignalHandle pointer);
+        void RemoveHandle(HttpResponseSignalHandle handle);
     }
 }
