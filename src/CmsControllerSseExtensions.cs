@@ -18,7 +18,6 @@ namespace QuaraNo.Cms.Signals
         public static IActionResult HandleWithSseMessages(this CmsRequestContextControllerBase controller, CancellationToken cancellation, string uniqueExectionId, Action<Action<ICmsClientTaskResult?>> action, Action<Exception> error)
         {
             ILogger? logger;
-            IActionResult result;
             int waitForConnectionTimeout;
             ManualResetEvent waitForClient;
             SignalHandlerClient client;
@@ -115,7 +114,7 @@ namespace QuaraNo.Cms.Signals
             });
 
             client.CreateSignalHandlerAndWaitForMessages(controller.HttpContext, requestContext, cancellation);
-            return result = new EmptyResult();
+            return new EmptyResult();
         }
     }
 }

@@ -20,7 +20,7 @@ namespace QuaraNo.Cms.Signals;
 public class SignalHandler : iSignalHandler, IDisposable
 {
     public readonly IHostApplicationLifetime ApplicationLifetime;
-    public readonly Microsoft.Extensions.Logging.ILogger Logger;
+    public readonly ILogger Logger;
 
     /// <summary>
     /// Stored as an int so Interlocked can set and read it across threads; any nonzero value means
@@ -46,7 +46,7 @@ public class SignalHandler : iSignalHandler, IDisposable
         Handlers = new List<HttpResponseSignalHandle>();
 
         waitForQueue = new ManualResetEvent(false);
-        sendThread = new Thread(new System.Threading.ThreadStart(RunThread));
+        sendThread = new Thread(RunThread);
         sendThread.Start();
 
         // Hooking ApplicationStopping makes host shutdown end the worker loop and cancel waiting

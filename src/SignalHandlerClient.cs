@@ -70,8 +70,6 @@ namespace QuaraNo.Cms.Signals
         {
             Handle = handle;
 
-            var retry = RetryTimeout;
-
             var signalHandler = httpContext.RequestServices.GetService<iSignalHandler>();
             if (signalHandler == null)
                 throw new Exception("Signal handler not available");
@@ -83,7 +81,7 @@ namespace QuaraNo.Cms.Signals
             var added = false;
             try
             {
-                response.WriteAsync($"retry: {retry}\n\n").Wait();
+                response.WriteAsync($"retry: {RetryTimeout}\n\n").Wait();
 
                 if (FlushAfterWrite)
                     response.Body.FlushAsync().Wait();
@@ -159,7 +157,7 @@ namespace QuaraNo.Cms.Signals
             var handler = new HttpResponseSignalHandle()
             {
                 Context = httpContext,
-                FkAccount = ((IAccountIdentifier)requestContext.Account)?.Id,
+                FkAccount = requestContext.Account?.Id,
                 FkSession = requestContext.Session?.SessionId
             };
 
@@ -173,8 +171,7 @@ namespace QuaraNo.Cms.Signals
         /// <returns></returns>
         protected virtual bool RequestAborted(HttpResponseSignalHandle signal)
         {
-            var result = signal.Context?.RequestAborted.IsCancellationRequested == true;
-            return result;
+            return signal.Context?.RequestAborted.IsCancellationRequested == true;
         }
 
         /// <summary>
